@@ -27,7 +27,7 @@ def error(number, message):
 
 class Handler(socketserver.BaseRequestHandler):
     def read(self):
-        kind, data = 0, b''
+        data = b''
         while True:
             head = self.recv(8)
             kind, status, length = head[0], head[1], struct.unpack('>H', head[2:4])[0]
