@@ -71,7 +71,10 @@ namespace MyFiyatGorDatabase.Tests
     {
       File.WriteAllText(Path.Combine(sBase, "Test.ini"), "[TEST]\r\nServer=127.0.0.1\r\nDatabase=" + NewDatabase("Connect") + "\r\n[EMPTY]\r\nDatabase=\r\n");
       using (var conn = SqlHelper.ConnectSQL("Test.ini", "TEST"))
+      {
+        Assert.Equal(ConnectionState.Open, conn.State);
         Assert.Equal("Connect", conn.Database);
+      }
       Assert.Equal(ConnectionState.Closed, SqlHelper.ConnectSQL("Test.ini", "EMPTY").State);
     }
 
