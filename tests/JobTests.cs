@@ -47,6 +47,12 @@ namespace MyFiyatGorDatabase.Tests
       Assert.Equal("2.0.1", SqlHelper.getDbVersion());
       Assert.Equal(0, Convert.ToInt32(Scalar("Start", "SELECT COUNT(*) FROM FIYATLAR")));
       Assert.Equal(1, Convert.ToInt32(Scalar("Start", "SELECT COUNT(*) FROM AYARLAR WHERE AyarID=32")));
+
+      WriteIni("127.0.0.1", NewDatabase("NoVersionRow"));
+      Scalar("NoVersionRow", "DELETE FROM AYARLAR WHERE AyarID=31");
+      Assert.True(SqlHelper.StartConn());
+      Assert.True(UP.versionControl());
+      Assert.Equal("2.0.1", SqlHelper.getDbVersion());
     }
 
     [Fact]
@@ -64,6 +70,11 @@ namespace MyFiyatGorDatabase.Tests
       using (var conn = Open(NewDatabase("Script")))
         Assert.True(SqlHelper.RunVersionScriptFile(conn, "test.sql"));
       Assert.Equal(2, Convert.ToInt32(Scalar("Script", "SELECT COUNT(*) FROM T")));
+
+      File.WriteAllText(Path.Combine(sBase, "dbscripts/test.sql"), "GO\r\nCREATE TABLE T (A INT)\r\nGO\r\nGO\r\nINSERT INTO T VALUES (1)\r\nGO\r\n");
+      using (var conn = Open(NewDatabase("ScriptGoGo")))
+        Assert.True(SqlHelper.RunVersionScriptFile(conn, "test.sql"));
+      Assert.Equal(1, Convert.ToInt32(Scalar("ScriptGoGo", "SELECT COUNT(*) FROM T")));
     }
 
     [Fact]

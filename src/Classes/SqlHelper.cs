@@ -63,9 +63,9 @@ namespace MyFiyatGorDatabase.Classes
           Connection = dbConn
         };
         scmd.CommandText = "SELECT TOP 1 Deger  FROM AYARLAR WHERE AyarID=31";
-        // ExecuteScalar returns null when no AyarID=31 row exists, so ToString throws and the
-        // caller receives "" after the message box.
-        string sReg = scmd.ExecuteScalar().ToString();
+        // A missing AyarID=31 row or a NULL value reads as "" (no version yet); a failed query
+        // returns null after the message box.
+        string sReg = Convert.ToString(scmd.ExecuteScalar());
 
         return sReg;
       }
@@ -74,9 +74,9 @@ namespace MyFiyatGorDatabase.Classes
         MessageBox.Show(ex.Message);
       }
 
-      return "";
+      return null;
     }
-		public static void setDbVersion(string deger)
+		public static bool setDbVersion(string deger)
 		{
 			try
 			{
@@ -87,17 +87,22 @@ namespace MyFiyatGorDatabase.Classes
 				scmd.Parameters.Clear();
 
 				scmd.Parameters.AddWithValue("@Deger", deger);
-				// Changes nothing if the AyarID=31 row is missing, so a fresh table without that
-				// row never records a version.
+				// A table without the AyarID=31 row gets it inserted, so the version is recorded.
 				scmd.CommandText = "UPDATE AYARLAR SET Deger=@Deger WHERE AyarID=31";
-				scmd.ExecuteNonQuery();
+				if (scmd.ExecuteNonQuery() == 0)
+				{
+					scmd.CommandText = "INSERT INTO AYARLAR (AyarID, Deger) VALUES (31, @Deger)";
+					scmd.ExecuteNonQuery();
+				}
 
+				return true;
 			}
 			catch (Exception ex)
 			{
 				MessageBox.Show(ex.Message);
 			}
 
+			return false;
 		}
 
 		public static SqlConnection ConnectSQL_ConnStr(string ConnectionString, bool bShowError = true)
@@ -209,18 +214,21 @@ namespace MyFiyatGorDatabase.Classes
 				}
 				catch (Exception ex)
 				{
-					sqlLast = "";
+					sqlLast = null;
 				}
 
-				if (string.IsNullOrEmpty(sqlLast))
+				if (sqlLast == null)
                     sqlLast = sql;
 
-                // The loop stops at the first empty piece, so two GO lines in a row skip every
-                // batch after them. Example: "A\r\nGO\r\nGO\r\nB" runs only A.
-                while (!string.IsNullOrEmpty(sqlLast))
+                // The loop runs to the last piece; the empty pieces of a leading GO line or of two
+                // GO lines in a row are skipped. Example: "A\r\nGO\r\nGO\r\nB" runs A and B.
+                while (sqlLast != null)
 				{
-                    cmd.CommandText = sqlLast;
-                    cmd.ExecuteNonQuery();
+                    if (sqlLast != "")
+                    {
+                        cmd.CommandText = sqlLast;
+                        cmd.ExecuteNonQuery();
+                    }
                     i++;
 					try
 					{
@@ -228,7 +236,7 @@ namespace MyFiyatGorDatabase.Classes
 					}
 					catch (Exception ex)
 					{
-						sqlLast = "";
+						sqlLast = null;
 					}
 
 				}

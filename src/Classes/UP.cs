@@ -31,11 +31,13 @@ namespace MyFiyatGorDatabase.Classes
 				while (true)
 				{
 					sqlVersion = SqlHelper.getDbVersion();
+					// A failed read has shown its message; it is no version 0.0.0 to upgrade from.
+					if (sqlVersion == null) return false;
 					if (string.IsNullOrEmpty(sqlVersion)) sqlVersion = "0.0.0";
 					switch (sqlVersion)
 					{
 						case "0.0.0":
-							SqlHelper.setDbVersion("1.7.5.1");
+							if (!SqlHelper.setDbVersion("1.7.5.1")) return false;
 							bUpgradeSuccess = true;
 							// With bFatalError false this continue re-reads the version, so each
 							// case chains to the next until default exits the loop.
@@ -44,7 +46,7 @@ namespace MyFiyatGorDatabase.Classes
 						case "1.7.5.1":
 							if (SqlHelper.RunVersionScriptFile(SqlHelper.dbConn, "dbver_02.00.01.sql"))
 							{
-								SqlHelper.setDbVersion(ProgramVersion);
+								if (!SqlHelper.setDbVersion(ProgramVersion)) return false;
 								bUpgradeSuccess = true;
 								if (bFatalError) break;
 								else continue;
@@ -75,6 +77,7 @@ namespace MyFiyatGorDatabase.Classes
 				// to a fixed width.
 				sProgramVersion = UT.VersionStrCorrect(ProgramVersion);
 				sqlVersion = SqlHelper.getDbVersion();
+				if (sqlVersion == null) return false;
 				sLastDBVersion = UT.VersionStrCorrect(sqlVersion);
 
 				if (string.Compare(sProgramVersion, sLastDBVersion) < 0)
