@@ -107,8 +107,7 @@ namespace MyFiyatGorDatabase.Classes
 
 		public static SqlConnection ConnectSQL_ConnStr(string ConnectionString, bool bShowError = true)
     {
-      SqlConnection objConn = null;
-      objConn = new SqlConnection();
+      var objConn = new SqlConnection();
       objConn.ConnectionString = ConnectionString;
       objConn.Open();
 
@@ -131,9 +130,6 @@ namespace MyFiyatGorDatabase.Classes
 
     public static SqlConnection ConnectSQL(string IniFileName = "Database.ini", string IniSection = "SQLCONN", string ApplicationName = "VallaNix_EFatura")
     {
-      SqlConnection objConn = null;
-      objConn = new SqlConnection();
-
     string sSettingsFileName = null;
     string sSQLNative = null;
     string sServer = null;

@@ -1,5 +1,4 @@
 using System;
-using System.Data.SqlClient;
 
 using System.Windows.Forms;
 
@@ -19,14 +18,11 @@ namespace MyFiyatGorDatabase.Classes
 			{
 				string sqlVersion = "";
 				string sErrorDesc = "";
-				bool bUpgradeSuccess = false;
 				bool bFatalError = false;
 
 				string sProgramVersion = "";
 				string sLastDBVersion = "";
 
-
-        SqlConnection conn = SqlHelper.dbConn;
 
 				while (true)
 				{
@@ -38,7 +34,6 @@ namespace MyFiyatGorDatabase.Classes
 					{
 						case "0.0.0":
 							if (!SqlHelper.setDbVersion("1.7.5.1")) return false;
-							bUpgradeSuccess = true;
 							// With bFatalError false this continue re-reads the version, so each
 							// case chains to the next until default exits the loop.
 							if (bFatalError) break;
@@ -47,7 +42,6 @@ namespace MyFiyatGorDatabase.Classes
 							if (SqlHelper.RunVersionScriptFile(SqlHelper.dbConn, "dbver_02.00.01.sql"))
 							{
 								if (!SqlHelper.setDbVersion(ProgramVersion)) return false;
-								bUpgradeSuccess = true;
 								if (bFatalError) break;
 								else continue;
 							}
@@ -55,7 +49,6 @@ namespace MyFiyatGorDatabase.Classes
 							bFatalError = true;
 							// bFatalError is set just before its test, so this path always breaks
 							// and the user decides whether to continue.
-							bUpgradeSuccess = true;
 							if (bFatalError) break;
 							else continue;						
 						default:
