@@ -208,7 +208,7 @@ namespace MyFiyatGorDatabase.Classes
 					// runs as one batch and fails on GO.
 					sqlLast = Strings.Split(sql, "GO\r\n")[0];
 				}
-				catch (Exception ex)
+				catch (Exception)
 				{
 					sqlLast = null;
 				}
@@ -230,7 +230,7 @@ namespace MyFiyatGorDatabase.Classes
 					{
 						sqlLast = Strings.Split(sql, "GO\r\n")[i];
 					}
-					catch (Exception ex)
+					catch (Exception)
 					{
 						sqlLast = null;
 					}
