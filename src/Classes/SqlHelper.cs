@@ -25,7 +25,7 @@ namespace MyFiyatGorDatabase.Classes
         var sSettingsFileName = AppContext.BaseDirectory + "\\Database.ini";
         var sServer = UT.INIRead(sSettingsFileName, "SQLCONN", "Server", "");
         // An empty Server value ends here without reading the other keys, and a missing Database
-        // is caught at line 69.
+        // is caught below.
         if (sServer == "") return false;
         var sDBName = UT.INIRead(sSettingsFileName, "SQLCONN", "Database", "");
 				var sNTAuthPar = UT.INIRead(sSettingsFileName, "SQLCONN", "NTAuth", "True");

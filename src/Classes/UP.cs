@@ -66,7 +66,7 @@ namespace MyFiyatGorDatabase.Classes
 					return true;
 				}
 
-				// The ordinal string comparison is valid only if VersionStrCorrect pads every part
+				// The string comparison is valid only if VersionStrCorrect pads every part
 				// to a fixed width.
 				sProgramVersion = UT.VersionStrCorrect(ProgramVersion);
 				sqlVersion = SqlHelper.getDbVersion();
