@@ -65,9 +65,7 @@ namespace MyFiyatGorDatabase.Classes
         scmd.CommandText = "SELECT TOP 1 Deger  FROM AYARLAR WHERE AyarID=31";
         // A missing AyarID=31 row or a NULL value reads as "" (no version yet); a failed query
         // returns null after the message box.
-        string sReg = Convert.ToString(scmd.ExecuteScalar());
-
-        return sReg;
+        return Convert.ToString(scmd.ExecuteScalar());
       }
       catch (Exception ex)
       {
