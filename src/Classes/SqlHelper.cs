@@ -160,7 +160,7 @@ namespace MyFiyatGorDatabase.Classes
       sDBPass = UT.INIRead(sSettingsFileName, IniSection, "DBPassword", "");
 
       // Empty settings yield an unopened connection rather than null, so callers must check State.
-      if (String.IsNullOrEmpty(sServer) | String.IsNullOrEmpty(sDBName))
+      if (String.IsNullOrEmpty(sServer) || String.IsNullOrEmpty(sDBName))
         return new SqlConnection();
 
       return ConnectSQL_ConnStr(CreateConnectionString(sServer, sDBName, bNTAuth, sDBUser, sDBPass, bSQLNative, ApplicationName), false);
